@@ -149,8 +149,10 @@ public class PatchClient : MonoBehaviour
 		{
 			var s = patches[i];
 			// Patches are applied in list order, each on the result of the one before. A failure
-			// sets an error and returns, but later patches are still tried.
+			// sets an error and returns, and no later patch is tried.
 			await ApplyPatchAsync(patchDir, s, patchInfo.appPath);
+			if (currentStatus == PatchStatus.Failed)
+				return;
 		}
 
 		statusText = "Up to date!";

@@ -31,6 +31,8 @@ public class BinaryDiffTests
         File.WriteAllBytes(Path.Combine(dir, "new"), New);
 
         CreateDiff(Path.Combine(dir, "old"), Path.Combine(dir, "new"), Path.Combine(dir, "patch"), 64, precise);
+        // An earlier result in the output file is written over.
+        File.WriteAllBytes(Path.Combine(dir, "out"), Old);
         ApplyPatch(Path.Combine(dir, "old"), Path.Combine(dir, "patch"), Path.Combine(dir, "out"));
 
         Assert.Equal(New, File.ReadAllBytes(Path.Combine(dir, "out")));

@@ -119,7 +119,8 @@ public class PatcherRunTests
             : AddPatch(root, "{\"cmd\": \"C\", \"file\": \"../x\"}");
         if (failure == "not a zip")
             File.WriteAllText(Path.Combine(root, patch + ".patch"), "not a zip");
-        var info = WriteInfo(root, patch);
+        // A good patch after the failing one must not be applied either.
+        var info = WriteInfo(root, patch, GoodPatch(root));
         var before = Snapshot(root);
 
         var (exit, _, log) = failure == "no patch info" ? Run(null, "-batchmode") : Run(null, "-batchmode", "-patchInfo=" + info);

@@ -16,7 +16,7 @@ namespace BinaryDiff
             {
                 var newData = ApplyPatchInternal(File.ReadAllBytes(baseFile), patchStream);
 
-                File.Copy(baseFile, outputFile);
+                File.Copy(baseFile, outputFile, true);
                 File.WriteAllBytes(outputFile, newData);
             }
         }

@@ -106,8 +106,8 @@ public class PatchClient : MonoBehaviour
 				proc.StartInfo.FileName = "osascript";
 				// Double quotes become escaped single quotes so the command can sit inside the
 				// AppleScript string, which is itself wrapped in double quotes.
-				var aasc = $"\"{file}\" {commandLine}".Replace("\"", "\\'");
-				proc.StartInfo.Arguments = $"-s o -e 'do shell script \"{aasc}\" with administrator privileges'";
+				var shellCommand = $"\"{file}\" {commandLine}".Replace("\"", "\\'");
+				proc.StartInfo.Arguments = $"-s o -e 'do shell script \"{shellCommand}\" with administrator privileges'";
 				proc.StartInfo.CreateNoWindow = true;
 				proc.StartInfo.RedirectStandardOutput = true;
 				proc.StartInfo.RedirectStandardInput = false;
@@ -147,10 +147,10 @@ public class PatchClient : MonoBehaviour
 		var patches = patchInfo.patches;
 		for (var i = 0; i < patches.Length; i++)
 		{
-			var s = patches[i];
+			var patchName = patches[i];
 			// Patches are applied in list order, each on the result of the one before. A failure
 			// sets an error and returns, and no later patch is tried.
-			await ApplyPatchAsync(patchDir, s, patchInfo.appPath);
+			await ApplyPatchAsync(patchDir, patchName, patchInfo.appPath);
 			if (currentStatus == PatchStatus.Failed)
 				return;
 		}

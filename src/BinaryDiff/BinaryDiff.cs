@@ -218,7 +218,7 @@ namespace BinaryDiff
                     while(scan < newData.Length)
                     {
                         // The final chunk may be shorter than chunkSize.
-                        var bytes = (int)Math.Min(newData.Length - scan, chunkSize);
+                        var bytes = Math.Min(newData.Length - scan, chunkSize);
                         var hashVal = (uint)MurmurHash3.MurmurHash3_x64_64(newData, scan, bytes) << 1;
                         
                         var match = false;

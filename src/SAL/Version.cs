@@ -92,7 +92,7 @@ namespace SAL {
         public int ToInt() {
             // Two digits per part: v1.2.3 becomes 10203, and v99.99.99 gives the maximum of
             // 999999.
-            return (int)major * 10000 + (int)minor * 100 + (int)revision;
+            return major * 10000 + minor * 100 + revision;
         }
 
 
@@ -132,17 +132,17 @@ namespace SAL {
             int major;
             // The 0 to 99 check comes before construction, so an out-of-range part returns false
             // instead of throwing from the setter.
-            if (!int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out major) || major < 0 || major > 99) {
+            if (!int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out major) || major < minVersion || major > maxVersion) {
                 result = default(Version);
                 return false;
             }
             int minor;
-            if (!int.TryParse(match.Groups[2].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out minor) || minor < 0 || minor > 99) {
+            if (!int.TryParse(match.Groups[2].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out minor) || minor < minVersion || minor > maxVersion) {
                 result = default(Version);
                 return false;
             }
             int revision;
-            if (!int.TryParse(match.Groups[3].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out revision) || revision < 0 || revision > 99) {
+            if (!int.TryParse(match.Groups[3].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out revision) || revision < minVersion || revision > maxVersion) {
                 result = default(Version);
                 return false;
             }
